@@ -1,12 +1,12 @@
-using Finkit.ManicTime.Client.ActivityTimelines;
-using Finkit.ManicTime.Client.Plugins;
-using Finkit.ManicTime.Client.Views;
-using Finkit.ManicTime.Client.Views.DayView;
-using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Common.ObjectBuilding;
-using Finkit.ManicTime.Plugins;
-using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Shared.Ioc;
+using Oblatix.ManicTime.Client.ActivityTimelines;
+using Oblatix.ManicTime.Client.Plugins;
+using Oblatix.ManicTime.Client.Views;
+using Oblatix.ManicTime.Client.Views.DayView;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Common.ObjectBuilding;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.Ioc;
 using ClientPlugins.Timelines.ManicTimeDatabase.Wizard;
 
 namespace ClientPlugins.Timelines.ManicTimeDatabase

@@ -1,0 +1,3 @@
+CREATE TABLE Groups (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL, Color INTEGER NOT NULL);
+-- Times are local, as 'yyyy-MM-dd HH:mm:ss'.
+CREATE TABLE Activities (Id INTEGER PRIMARY KEY, GroupId INTEGER NOT NULL REFERENCES Groups (Id), Name TEXT NOT NULL, StartLocalTime TEXT NOT NULL, EndLocalTime TEXT NOT NULL);
