@@ -19,7 +19,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             DateTime from,
             DateTime to)
         {
-            return (calendars.SelectMany(c =>
+            return calendars.SelectMany(c =>
             {
                 var group = createGroup();
                 group.DisplayName = c.Name;
@@ -28,7 +28,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
                 return GetEventsFromOneSource(c.URL, group,
                         createActivity, from, to);
-            })).ToArray();
+            }).ToArray();
         }
 
         private static Activity[] GetEventsFromOneSource(string url, Group group, Func<Activity> createActivity, DateTime from, DateTime to)

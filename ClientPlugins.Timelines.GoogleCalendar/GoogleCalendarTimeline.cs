@@ -5,7 +5,7 @@ using Oblatix.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
-    public class GoogleCalendarTimeline : Oblatix.ManicTime.Plugins.Timelines.Timeline
+    public class GoogleCalendarTimeline : Timeline
     {
         private TextDataSerializer<GoogleCalendarTextData> _textDataSerializer;
         private TextDataSerializer<GoogleCalendarTextData> TextDataSerializer

@@ -153,7 +153,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 					{
 						URL = c.url,
 						Name = c.name,
-						Color = this.GetGroupColor(c.url)
+						Color = GetGroupColor(c.url)
 					}).ToList();
 					gTimeline.GoogleCalendars = calendars;
 					gTimeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["GoogleCalendar"];
